@@ -523,6 +523,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             RefreshFocusedOverlayButtonInteractableStates();
             RefreshFocusedUnitAutoClickLoopState();
             RefreshFocusedActionAutoClickLoopSeState();
+            RefreshFacilityLevelDisplay();
 
             // Played last, after the refreshes, so the unit returns from the finish pose on the
             // controller that is still assigned.
@@ -1108,6 +1109,10 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
     }
     private void OnApplicationQuit()
     {
+        if (!Application.isEditor || saveOnApplicationQuitInEditor)
+        {
+            SaveGame();
+        }
     }
     private void InitializeDeveloperDoublePointButton()
     {

@@ -6,17 +6,6 @@ using TMPro;
 
 public partial class PurchaseButtonAreaController : MonoBehaviour
 {
-    /// <summary>
-    /// One overlay element on the focus layer with the data used to order it. order sets the draw
-    /// layer and creationIndex breaks ties in the order the entries were registered.
-    /// </summary>
-    private class FocusOverlayEntry
-    {
-        public RectTransform rect;
-        public int order;
-        public int creationIndex;
-    }
-
     [Header("レベルアップ到達メッセージ")]
     [SerializeField] private RectTransform unitLevelReachedMessageLayer;
     [SerializeField] private GameObject unitLevelReachedMessagePrefab;
