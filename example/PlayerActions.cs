@@ -171,7 +171,7 @@ public static class PlayerActions
 
     /// <summary>
     /// The screen as text: each active object that shows something, indented by depth, with its
-    /// text, sprite, fill, animator, scale and whether its button can be clicked. Nothing under a
+    /// text, sprite, fill, animator, scale, slider value and whether its button can be clicked. Nothing under a
     /// CanvasGroup whose alpha is 0.
     /// </summary>
     public static string Look()
@@ -202,6 +202,7 @@ public static class PlayerActions
         Image image = shown.GetComponent<Image>();
         Animator animator = shown.GetComponent<Animator>();
         Button button = shown.GetComponent<Button>();
+        Slider slider = shown.GetComponent<Slider>();
 
         if (textMesh != null && textMesh.enabled && !string.IsNullOrEmpty(textMesh.text))
         {
@@ -227,6 +228,11 @@ public static class PlayerActions
         if (node.localScale.x != 1f)
         {
             parts.Add("scale=" + node.localScale.x.ToString("0.###", CultureInfo.InvariantCulture));
+        }
+
+        if (slider != null)
+        {
+            parts.Add("value=" + slider.value.ToString("0.00", CultureInfo.InvariantCulture));
         }
 
         if (button != null)
