@@ -849,7 +849,7 @@ namespace UnityEngine
 
             Coroutine coroutine = new Coroutine();
             coroutine.owner = owner;
-            coroutine.stack.Push(routine);
+            coroutine.routine = routine;
             coroutines.Add(coroutine);
             Step(coroutine);
             return coroutine;
@@ -857,61 +857,29 @@ namespace UnityEngine
 
         private static bool IsReady(Coroutine coroutine)
         {
-            return !coroutine.done
-                && frame >= coroutine.resumeFrame
-                && HasReached(coroutine.resumeTime)
-                && (coroutine.waitingOn == null || coroutine.waitingOn.done);
+            return !coroutine.done && frame >= coroutine.resumeFrame && HasReached(coroutine.resumeTime);
         }
 
-        // Runs the coroutine to its next yield, which sets when it resumes.
+        // Runs the coroutine to its next yield: null resumes next frame, a wait after that much time.
         private static void Step(Coroutine coroutine)
         {
-            while (!coroutine.done)
+            if (!coroutine.routine.MoveNext())
             {
-                IEnumerator top = coroutine.stack.Peek();
-
-                if (!top.MoveNext())
-                {
-                    coroutine.stack.Pop();
-
-                    if (coroutine.stack.Count == 0)
-                    {
-                        coroutine.done = true;
-                    }
-
-                    continue;
-                }
-
-                if (coroutine.done)
-                {
-                    return;
-                }
-
-                object yielded = top.Current;
-                coroutine.resumeFrame = frame + 1;
-                coroutine.resumeTime = double.MinValue;
-                coroutine.waitingOn = null;
-
-                if (yielded is IEnumerator nested)
-                {
-                    coroutine.stack.Push(nested);
-                    continue;
-                }
-
-                if (yielded is WaitForSeconds wait)
-                {
-                    coroutine.resumeTime = now + wait.seconds;
-                }
-                else if (yielded is WaitForSecondsRealtime realtimeWait)
-                {
-                    coroutine.resumeTime = now + realtimeWait.seconds;
-                }
-                else if (yielded is Coroutine other)
-                {
-                    coroutine.waitingOn = other;
-                }
-
+                coroutine.done = true;
                 return;
+            }
+
+            object yielded = coroutine.routine.Current;
+            coroutine.resumeFrame = frame + 1;
+            coroutine.resumeTime = double.MinValue;
+
+            if (yielded is WaitForSeconds wait)
+            {
+                coroutine.resumeTime = now + wait.seconds;
+            }
+            else if (yielded is WaitForSecondsRealtime realtimeWait)
+            {
+                coroutine.resumeTime = now + realtimeWait.seconds;
             }
         }
     }

@@ -269,15 +269,14 @@ namespace UnityEngine
         }
     }
 
-    /// Handle of a running coroutine: a stack of iterators (a yielded IEnumerator runs nested).
+    /// Handle of a running coroutine.
     public sealed class Coroutine
     {
         internal MonoBehaviour owner;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal bool done;
         internal int resumeFrame;
         internal double resumeTime;
-        internal Coroutine waitingOn;
 
         internal Coroutine()
         {
