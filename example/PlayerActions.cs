@@ -116,8 +116,8 @@ public static class PlayerActions
     }
 
     /// <summary>
-    /// Finds the one active object whose path of names ends with name; a clone may be named
-    /// without its "(Clone)".
+    /// Finds the one active object whose path of names ends with name, or the first of several
+    /// that share one path; a clone may be named without its "(Clone)".
     /// </summary>
     public static string Find(string name, out GameObject found)
     {
@@ -131,13 +131,13 @@ public static class PlayerActions
             Collect(root.transform, "", name, matches, paths, ref anyInactive);
         }
 
-        if (matches.Count == 1)
+        if (matches.Count > 0 && paths.TrueForAll(path => path == paths[0]))
         {
             found = matches[0];
             return null;
         }
 
-        if (matches.Count > 1)
+        if (matches.Count > 0)
         {
             return name + " is ambiguous: " + string.Join(", ", paths);
         }
@@ -171,7 +171,7 @@ public static class PlayerActions
 
     /// <summary>
     /// The screen as text: each active object that shows something, indented by depth, with its
-    /// text, sprite, fill, animator, scale, slider value and whether its button can be clicked. Nothing under a
+    /// text, sprite, fill, animator, scale, slider value, scroll position and whether its button can be clicked. Nothing under a
     /// CanvasGroup whose alpha is 0.
     /// </summary>
     public static string Look()
@@ -203,6 +203,7 @@ public static class PlayerActions
         Animator animator = shown.GetComponent<Animator>();
         Button button = shown.GetComponent<Button>();
         Slider slider = shown.GetComponent<Slider>();
+        ScrollRect scroll = shown.GetComponent<ScrollRect>();
 
         if (textMesh != null && textMesh.enabled && !string.IsNullOrEmpty(textMesh.text))
         {
@@ -233,6 +234,11 @@ public static class PlayerActions
         if (slider != null)
         {
             parts.Add("value=" + slider.value.ToString("0.00", CultureInfo.InvariantCulture));
+        }
+
+        if (scroll != null && scroll.content != null)
+        {
+            parts.Add("scroll=" + scroll.content.anchoredPosition.y.ToString("0.##", CultureInfo.InvariantCulture));
         }
 
         if (button != null)

@@ -21,7 +21,8 @@ namespace UnityEngine
         public float length { get; }
     }
 
-    /// There is no sound device: Play and PlayOneShot print "sound: <clip> volume <v>".
+    /// There is no sound device: Play and PlayOneShot print "sound: <clip> volume <v>", the volume
+    /// heard: the source's volume times AudioListener.volume.
     public class AudioSource : Behaviour
     {
         [NonSerialized] private bool playing;
@@ -65,7 +66,7 @@ namespace UnityEngine
 
         private static void Speak(AudioClip clip, float volume)
         {
-            Console.WriteLine("sound: " + clip.name + " volume " + volume.ToString("0.##", CultureInfo.InvariantCulture));
+            Console.WriteLine("sound: " + clip.name + " volume " + (volume * AudioListener.volume).ToString("0.##", CultureInfo.InvariantCulture));
         }
     }
 }

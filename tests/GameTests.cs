@@ -117,6 +117,7 @@ public class GameTests
         Assert.False(left == null);
         play.Do("wait 31.1");
         Assert.True(left == null);
+        Assert.StartsWith("Points: 14\n", play.Do("click LuckyButton").Text("PointText"));
     }
 
     private static GameObject WaitForLuckyButton(Play play)
@@ -197,6 +198,6 @@ public class GameTests
         play.Do("drag AlphaShop 50");
         Assert.Equal(50f, list.anchoredPosition.y);
         play.Do("scroll HelperShop 2");
-        Assert.Equal(10f, list.anchoredPosition.y);
+        Assert.Contains("ShopScroll scroll=10", play.Screen());
     }
 }

@@ -32,8 +32,8 @@ public class MenuTests
         Assert.Equal(0.8f, AudioListener.volume, 3);
 
         using Play again = play.Restart();
-        again.StartGame();
-        Assert.Equal(0.3f, AudioListener.volume, 3);
+        again.StartGame().TakeOutput();
+        Assert.Contains("sound: purchase volume 0.3", again.Do("click AlphaShop").TakeOutput());
     }
 
     [Fact]
