@@ -8,8 +8,8 @@ public class ReleaseLogController : MonoBehaviour
 
     private void Awake()
     {
-        // Release builds log only warnings and above, unless normal logs are switched on.
-        if (showNormalLogsInReleaseBuild)
+        // Release builds log only warnings and above, unless normal logs are switched on; the editor and development builds log all.
+        if (showNormalLogsInReleaseBuild || Debug.isDebugBuild)
         {
             Debug.unityLogger.filterLogType = LogType.Log;
         }

@@ -185,6 +185,9 @@ namespace UnityEngine
     {
         public static Logger unityLogger { get; } = new Logger();
 
+        /// The stand-in is a release player unless its driver says it is a development build.
+        public static bool isDebugBuild => EnginePlayer.DevelopmentBuild;
+
         public static void Log(object message) => Write(LogType.Log, "", message);
 
         public static void LogWarning(object message) => Write(LogType.Warning, "warning: ", message);
