@@ -41,9 +41,6 @@ namespace UnityEngine
 
         public static string LoadedSceneName { get; private set; }
 
-        /// Whether the player runs as a development build (Debug.isDebugBuild); Reset makes it a release build.
-        public static bool DevelopmentBuild { get; set; }
-
         /// Root objects of the loaded scene, in order.
         public static IReadOnlyList<GameObject> SceneRoots => roots.AsReadOnly();
 
@@ -80,7 +77,6 @@ namespace UnityEngine
             pointer = Vector2.zero;
             hoverTarget = null;
             LoadedSceneName = null;
-            DevelopmentBuild = false;
             Debug.unityLogger.filterLogType = LogType.Log;
             AudioListener.volume = 1f;
             PlayerPrefs.DropCache();

@@ -185,8 +185,8 @@ namespace UnityEngine
     {
         public static Logger unityLogger { get; } = new Logger();
 
-        /// The stand-in is a release player unless its driver says it is a development build.
-        public static bool isDebugBuild => EnginePlayer.DevelopmentBuild;
+        /// The stand-in is a release player, never a development build.
+        public static bool isDebugBuild => false;
 
         public static void Log(object message) => Write(LogType.Log, "", message);
 

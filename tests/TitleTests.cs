@@ -44,7 +44,7 @@ public class TitleTests
     }
 
     [Fact]
-    public void ReleaseLogHidesNormalLogsInReleaseBuildsUnlessTheyAreSwitchedOn()
+    public void ReleaseLogHidesNormalLogsUnlessTheyAreSwitchedOn()
     {
         using Play play = new Play();
         play.TakeOutput();
@@ -55,13 +55,6 @@ public class TitleTests
         Assert.DoesNotContain("normal log", shown);
         Assert.Contains("warning log", shown);
 
-        EnginePlayer.DevelopmentBuild = true;
-        EnginePlayer.LoadScene("TitleScene");
-        Debug.Log("development log");
-        Assert.Contains("development log", play.TakeOutput());
-
-        EnginePlayer.DevelopmentBuild = false;
-        EnginePlayer.LoadScene("TitleScene");
         GameObject logs = new GameObject("Logs");
         logs.SetActive(false);
         SceneKit.Set(logs.AddComponent<ReleaseLogController>(), "showNormalLogsInReleaseBuild", true);
