@@ -34,9 +34,6 @@ namespace UnityEngine
         private static Vector2 pointer;
         private static GameObject hoverTarget;
 
-        /// Simulated seconds since Reset.
-        public static float Time => (float)now;
-
         public static Vector2 ScreenSize => screenSize;
 
         public static string LoadedSceneName { get; private set; }

@@ -97,8 +97,8 @@ namespace UnityEngine
 
         public Transform transform => transformComponent;
 
-        /// Driver extra: the object's own active flag.
-        public bool activeSelf { get; internal set; } = true;
+        /// The object's own active flag.
+        internal bool activeSelf { get; set; } = true;
 
         public bool activeInHierarchy
         {
