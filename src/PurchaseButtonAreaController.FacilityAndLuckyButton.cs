@@ -527,22 +527,22 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             return;
         }
 
-        TextMeshProUGUI popupObject = Instantiate(
+        TextMeshProUGUI popupText = Instantiate(
             focusActionRewardPopupPrefab,
             focusActionRewardPopupLayer
         );
 
-        popupObject.text = luckyButtonBonusText;
-        popupObject.color = luckyButtonBonusTextColor;
-        popupObject.fontSize = luckyButtonBonusTextFontSize;
+        popupText.text = luckyButtonBonusText;
+        popupText.color = luckyButtonBonusTextColor;
+        popupText.fontSize = luckyButtonBonusTextFontSize;
         // Auto sizing is turned off so the configured font size is used as is. Overflow mode lets
         // long text go past the rect instead of being cut off.
-        popupObject.enableAutoSizing = false;
+        popupText.enableAutoSizing = false;
         // The popup ignores raycasts, so it does not block clicks on what is beneath it.
-        popupObject.raycastTarget = false;
-        popupObject.overflowMode = TextOverflowModes.Overflow;
+        popupText.raycastTarget = false;
+        popupText.overflowMode = TextOverflowModes.Overflow;
 
-        RectTransform popupRect = popupObject.rectTransform;
+        RectTransform popupRect = popupText.rectTransform;
 
         popupRect.anchorMin = new Vector2(0.5f, 0.5f);
         popupRect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -550,7 +550,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
         popupRect.anchoredPosition = localPoint + luckyButtonBonusPopupOffset;
         popupRect.localScale = Vector3.one;
 
-        StartCoroutine(PlayLuckyButtonBonusPopupCoroutine(popupObject));
+        StartCoroutine(PlayLuckyButtonBonusPopupCoroutine(popupText));
     }
 
     /// <summary>

@@ -734,15 +734,15 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             return Mathf.Max(0.01f, focusedUnitFeverSmokeSpawnIntervalAtLowGauge);
         }
 
-        // Full gauge uses the fast interval and an empty gauge the slow one, linearly between.
-        // Example: fast 0.1, slow 0.5, half gauge gives 0.3. Both ends are floored at 0.01 so the
-        // spawn loop always ends.
+        // Full gauge uses the full-gauge interval and an empty gauge the low-gauge one, linearly
+        // between. Example: full 0.45, low 0.08, half gauge gives 0.265. Both ends are floored at
+        // 0.01 so the spawn loop always ends.
         float gaugeRatio = Mathf.Clamp01((float)(unitData.currentFeverGaugeValue / effectiveMaxValue));
         float decreaseRatio = 1.0f - gaugeRatio;
-        float fastInterval = Mathf.Max(0.01f, focusedUnitFeverSmokeSpawnIntervalAtFullGauge);
-        float slowInterval = Mathf.Max(0.01f, focusedUnitFeverSmokeSpawnIntervalAtLowGauge);
+        float fullGaugeInterval = Mathf.Max(0.01f, focusedUnitFeverSmokeSpawnIntervalAtFullGauge);
+        float lowGaugeInterval = Mathf.Max(0.01f, focusedUnitFeverSmokeSpawnIntervalAtLowGauge);
 
-        return Mathf.Lerp(fastInterval, slowInterval, decreaseRatio);
+        return Mathf.Lerp(fullGaugeInterval, lowGaugeInterval, decreaseRatio);
     }
 
     private void SpawnFocusedUnitFeverSmoke()

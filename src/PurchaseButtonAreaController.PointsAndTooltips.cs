@@ -694,12 +694,12 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
 
         // This value already includes auto-click income; the auto-click part is shown again
         // separately in the description.
-        double timeBasedPointPerSecond = GetUnitDisplayedTotalPointPerSecond(unitData);
+        double totalPointPerSecond = GetUnitDisplayedTotalPointPerSecond(unitData);
         double autoClickPointPerSecond = GetUnitDisplayedAutoClickPointPerSecond(unitData);
 
         ShowPurchaseTooltipByValues(
             "Per sec",
-            timeBasedPointPerSecond,
+            totalPointPerSecond,
             true,
             "(Auto:     " +
             FormatJapanesePointValue(autoClickPointPerSecond) +
@@ -976,17 +976,17 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             return;
         }
 
-        TextMeshProUGUI popupObject = Instantiate(focusActionRewardPopupPrefab, focusActionRewardPopupLayer);
-        popupObject.text = levelUpPopupText;
-        popupObject.color = levelUpPopupTextColor;
-        popupObject.fontSize = levelUpPopupFontSize;
-        popupObject.enableAutoSizing = false;
+        TextMeshProUGUI popupText = Instantiate(focusActionRewardPopupPrefab, focusActionRewardPopupLayer);
+        popupText.text = levelUpPopupText;
+        popupText.color = levelUpPopupTextColor;
+        popupText.fontSize = levelUpPopupFontSize;
+        popupText.enableAutoSizing = false;
         // The popup does not block raycasts, so it cannot catch clicks meant for buttons beneath
         // it.
-        popupObject.raycastTarget = false;
-        popupObject.overflowMode = TextOverflowModes.Overflow;
+        popupText.raycastTarget = false;
+        popupText.overflowMode = TextOverflowModes.Overflow;
 
-        RectTransform rect = popupObject.rectTransform;
+        RectTransform rect = popupText.rectTransform;
         rect.anchorMin = new Vector2(0.5f, 0.5f);
         rect.anchorMax = new Vector2(0.5f, 0.5f);
         rect.pivot = new Vector2(0.5f, 0.5f);
@@ -994,7 +994,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
         rect.localScale = Vector3.one;
 
         // Each popup is destroyed by its own coroutine when it finishes.
-        StartCoroutine(PlayLevelUpPopupCoroutine(popupObject));
+        StartCoroutine(PlayLevelUpPopupCoroutine(popupText));
     }
 
     private IEnumerator PlayLevelUpPopupCoroutine(TextMeshProUGUI popupText)
@@ -1075,18 +1075,18 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             return;
         }
 
-        TextMeshProUGUI popupObject = Instantiate(focusActionRewardPopupPrefab, focusActionRewardPopupLayer);
-        popupObject.text = "+" + FormatJapanesePointValue(rewardPoints);
-        popupObject.color = focusActionRewardPopupColor;
+        TextMeshProUGUI popupText = Instantiate(focusActionRewardPopupPrefab, focusActionRewardPopupLayer);
+        popupText.text = "+" + FormatJapanesePointValue(rewardPoints);
+        popupText.color = focusActionRewardPopupColor;
 
-        RectTransform rect = popupObject.rectTransform;
+        RectTransform rect = popupText.rectTransform;
         rect.anchorMin = new Vector2(0.5f, 0.5f);
         rect.anchorMax = new Vector2(0.5f, 0.5f);
         rect.pivot = new Vector2(0.5f, 0.5f);
         rect.anchoredPosition = localPoint + focusActionRewardPopupSpawnOffset;
         rect.localScale = Vector3.one;
 
-        StartCoroutine(PlayFocusActionRewardPopupCoroutine(popupObject));
+        StartCoroutine(PlayFocusActionRewardPopupCoroutine(popupText));
     }
 
     /// <summary>
