@@ -79,12 +79,6 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             ? buttonAnimator.runtimeAnimatorController
             : null;
 
-        if (buttonAnimator != null)
-        {
-            focusActionButtonAnimatorMap[actionData] = buttonAnimator;
-            focusActionButtonDefaultAnimatorControllerMap[actionData] = buttonAnimator.runtimeAnimatorController;
-        }
-
         RefreshFocusActionButtonAnimatorState(actionData);
 
         Image buttonImage = buttonObject.GetComponent<Image>();

@@ -492,7 +492,6 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
         }
 
         int nextUpgradeNumber = miniUnitData.currentUpgradeCount + 1;
-        int maxUpgradeCount = miniUnitData.upgradeSteps.Count;
 
         string result = "Upgrade " + nextUpgradeNumber.ToString();
 
