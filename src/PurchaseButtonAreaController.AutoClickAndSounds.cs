@@ -1458,7 +1458,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
         // coroutines when they end.
         if (isFocusedActionFinishSePlaying)
         {
-            // フィニッシュSE中は自動クリックCharacterSEを上書きしない
+            // フィニッシュSE中は自動クリックキャラSEを上書きしない
             return;
         }
 

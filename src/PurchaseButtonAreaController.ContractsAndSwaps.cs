@@ -632,7 +632,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             return false;
         }
 
-        // A configured unlock level below 1 is treated as 1, so it has no effect once any unit is
+        // A configured unlock level below 1 is treated as 1, so it has no effect once the unit is
         // at level 1 or above.
         int requiredLevel = Mathf.Max(1, swapTargetData.unlockUnitLevel);
 

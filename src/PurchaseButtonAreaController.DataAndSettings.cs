@@ -87,7 +87,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
 
         public Vector2 sizeDelta = new Vector2(100f, 100f);
         /// <summary>
-        /// Reward per press is this percent of the unit's current points per second; for example 5
+        /// Reward per press is this percent of the current total points per second; for example 5
         /// with 200 points per second gives 10 points.
         /// </summary>
         public double rewardPercentOfCurrentPointPerSecond = 5;
@@ -149,7 +149,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
         public int targetLevel = 2;
     }
     /// <summary>
-    /// Settings for one main unit and its runtime state. The HideInInspector fields are the values
+    /// Settings for one main unit and its runtime state. Some of the HideInInspector fields are
     /// written to and read from MainUnitSaveData.
     /// </summary>
     [System.Serializable]
@@ -169,7 +169,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
 
         [HideInInspector] public bool isPurchased;
         /// <summary>
-        /// Order in which units were bought, taken from GameSaveData.nextPurchaseOrder and saved
+        /// Order in which units were bought, taken from the nextPurchaseOrder counter and saved
         /// with the unit.
         /// </summary>
         [HideInInspector] public int purchaseOrder;
@@ -571,27 +571,27 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
     [SerializeField, Range(0f, 1f)] private float focusedActionAutoClickLoopSeVolume = 1f;
     [SerializeField, Range(0f, 1f)] private float focusedActionFeverFinishSeVolume = 1f;
     /// <summary>
-    /// Suffixes for large point values, one per step of 10^3 starting at 10^9; the trailing spaces
+    /// Suffixes for large point values, one per step of 10^4 starting at 10^8; the trailing spaces
     /// in some entries are part of the displayed text, so trimming them changes how formatted
     /// numbers line up.
     /// </summary>
     private static readonly string[] JapaneseLargeUnits = new string[]
         {
-            "B",    // 10^9
+            "B",    // 10^8
             "T",    // 10^12
-            "Q",    // 10^15
-            "q",    // 10^18
-            "S ",    // 10^21
-            "s",    // 10^24
-            "O",    // 10^27
-            "N",    // 10^30
-            "d",    // 10^33
-            "U",    // 10^36
-            "D",    // 10^39
-            "Td ",  // 10^42
-            "Qd ",  // 10^45
-            "Qn ",  // 10^48
-            "Sd  ",  // 10^51
-            "Ocg "   // 10^54
+            "Q",    // 10^16
+            "q",    // 10^20
+            "S ",    // 10^24
+            "s",    // 10^28
+            "O",    // 10^32
+            "N",    // 10^36
+            "d",    // 10^40
+            "U",    // 10^44
+            "D",    // 10^48
+            "Td ",  // 10^52
+            "Qd ",  // 10^56
+            "Qn ",  // 10^60
+            "Sd  ",  // 10^64
+            "Ocg "   // 10^68
         };
 }

@@ -64,8 +64,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             rectTransform.localScale = Vector3.one;
         }
 
-        // Registered even when the prefab has no RectTransform, so the entry list receives a null
-        // transform in that case.
+        // RegisterFocusOverlayEntry skips a prefab that has no RectTransform.
         RegisterFocusOverlayEntry(overlayEntries, rectTransform, actionData.drawOrder);
 
         Animator buttonAnimator = buttonObject.GetComponent<Animator>();
@@ -425,8 +424,8 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
         focusedUnitAnimator.runtimeAnimatorController = unitData.focusedUnitAnimatorController;
 
         ResetFocusedUnitAnimatorTriggers();
-        // Playing state 0 of layer 0 from time 0, followed by Update(0), applies that pose in the
-        // same frame. The parameter list is then filled for the check below.
+        // Play with hash 0 restarts layer 0's current state from time 0, and Update(0) applies that
+        // pose in the same frame. The parameter list is then filled for the check below.
         focusedUnitAnimator.Play(0, 0, 0f);
         focusedUnitAnimator.Update(0f);
 
@@ -796,7 +795,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
             yield return null;
         }
 
-        // Set explicitly because the last fade step can stop short of rate 1.
+        // Set explicitly because the fade loop does not run when the fade time is zero or less.
         autoSaveMessageText.alpha = 0f;
         autoSaveMessageText.gameObject.SetActive(false);
         autoSaveMessageCoroutine = null;
@@ -854,8 +853,8 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
 
             mainUnitSaveData.buttonName = unitData.buttonName;
 
-            // A unit whose contract has expired or is ending is saved as not purchased, with its
-            // order, time, permanent flag and gauge all zeroed.
+            // A unit whose contract has expired or is ending is saved as not purchased, with order
+            // -1 and its time, permanent flag and gauge zeroed.
             bool isActivePurchased =
                 unitData.isPurchased
                 && !unitData.isContractExpired

@@ -751,7 +751,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
 
         RectTransform levelTextRectTransform = levelText.rectTransform;
 
-        // Buy ボタン（デフォルト位置が中央寄りのため従来どおり中央基準）
+        // 中央基準で配置する
         levelTextRectTransform.anchorMin = new Vector2(0.5f, 0.5f);
         levelTextRectTransform.anchorMax = new Vector2(0.5f, 0.5f);
         levelTextRectTransform.pivot = new Vector2(0.5f, 0.5f);
@@ -829,7 +829,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
 
         RectTransform costTextRectTransform = costText.rectTransform;
 
-        // Buy ボタン（デフォルト位置が中央寄りのため従来どおり中央基準）
+        // 中央基準で配置する
         costTextRectTransform.anchorMin = new Vector2(0.5f, 0.5f);
         costTextRectTransform.anchorMax = new Vector2(0.5f, 0.5f);
         costTextRectTransform.pivot = new Vector2(0.5f, 0.5f);
@@ -964,7 +964,7 @@ public partial class PurchaseButtonAreaController : MonoBehaviour
         }
 
         // The pointer position is read before any state changes, so the level-up popup appears
-        // where the click landed even though the UI is rebuilt afterwards.
+        // where the click landed.
         Vector2 clickScreenPosition = GetCurrentPointerScreenPosition();
 
         double usedCost = GetMiniUnitLevelUpCost(miniUnitData);
